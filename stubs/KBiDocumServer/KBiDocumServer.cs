@@ -6,7 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Xml;
 using Mono.Data.Sqlite;
 using KBiDocumBD.ServiceReference;
@@ -196,6 +198,22 @@ namespace KBiDocumServer
         }
     }
 
+    /// <summary>
+    /// Mono's own fault reply has no RelatesTo header, so the client never matches it to its call
+    /// and times out. This one carries the request's MessageID.
+    /// </summary>
+    class FaultReplies : IErrorHandler
+    {
+        public bool HandleError(Exception error) { return true; }
+
+        public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+        {
+            var reason = MessageFault.CreateFault(new FaultCode("Receiver"), error.Message);
+            fault = Message.CreateMessage(version, reason, "http://www.w3.org/2005/08/addressing/soap/fault");
+            fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;
+        }
+    }
+
     static class Program
     {
         static void Main(string[] args)
@@ -209,6 +227,8 @@ namespace KBiDocumServer
                 operation.Behaviors.Add(new ObjectArrayKnownBehavior(operation));
             }
             host.Open();
+            foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers)
+                dispatcher.ErrorHandlers.Add(new FaultReplies());
             Console.WriteLine("KBiDocumServer listening at " + address);
             Console.In.ReadToEnd();
             host.Close();
