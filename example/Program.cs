@@ -13,7 +13,6 @@ kbi.Set_Appserver(args[0], args[1]);
 int login = kbi.ProgramLogin(new object[] { "ADMIN" }, out object session, out string error);
 Console.WriteLine($"ProgramLogin: {login} {Show(session)} {error}");
 kbi.AsignaEmpresa(new object[] { "EMP01" });
-Console.WriteLine("AsignaEmpresa: EMP01");
 
 kbi.EjecutarSQL(new object[] { "CREATE TABLE CLIENTES (ID INTEGER PRIMARY KEY, NOMBRE TEXT)" }, out _, out error);
 int sql = kbi.EjecutarSQL(new object[] { "INSERT INTO CLIENTES VALUES (?, ?), (?, ?)", 1, "Ana", 2, "Luis" }, out _, out error);
@@ -47,4 +46,3 @@ Console.WriteLine($"Generic: {generic} {Show(echoed)}");
 Console.WriteLine($"BuscarFechaServidor: {kbi.BuscarFechaServidor():yyyy-MM-dd HH:mm:ss}");
 
 kbi.Dispose();
-Console.WriteLine("Dispose: channel closed");
