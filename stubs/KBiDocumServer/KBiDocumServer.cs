@@ -60,12 +60,13 @@ namespace KBiDocumServer
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
             pDataOUT = new object[0];
-            if (string.IsNullOrEmpty(Text(pDataIN)))
+            var name = Text(pDataIN);
+            if (string.IsNullOrEmpty(name))
             {
                 pStError = "No user given";
                 return 1;
             }
-            user = Text(pDataIN);
+            user = name;
             pStError = "";
             pDataOUT = new object[] { user, Guid.NewGuid().ToString() };
             return 0;
@@ -73,9 +74,10 @@ namespace KBiDocumServer
 
         public void AsignaEmpresa(object[] pDataIN)
         {
-            if (string.IsNullOrEmpty(Text(pDataIN)))
+            var name = Text(pDataIN);
+            if (string.IsNullOrEmpty(name))
                 throw new FaultException("No company given");
-            company = Text(pDataIN);
+            company = name;
         }
 
         public DateTime BuscarFechaServidor() { return DateTime.Now; }
