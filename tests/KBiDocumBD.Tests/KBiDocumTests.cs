@@ -32,7 +32,7 @@ namespace KBiDocumBD.Tests
 
         static object[] Rows(KBiDocum kbi, string sql)
         {
-            Assert.Equal(0, kbi.EjecutarSQL(new object[] { sql }, out object rows, out string error));
+            Assert.Equal(0, kbi.EjecutarSQL(new object[] { sql }, out object rows, out _));
             return (object[])rows;
         }
 
