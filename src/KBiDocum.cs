@@ -56,9 +56,9 @@ namespace KBiDocumBD
 
         #region IAppserver
         /// <summary>
-        /// A communication error or timeout leads to one re-login and one repeated call. That
-        /// repeated call sits outside the try, so a second failure reaches the caller without being
-        /// wrapped in a COMException.
+        /// A communication error leads to one re-login and one repeated call. That repeated call
+        /// sits outside the try, so a second failure reaches the caller without being wrapped in a
+        /// COMException. A timeout is not repeated, as the server may already have applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -84,13 +84,9 @@ namespace KBiDocumBD
                     return DBNull.Value;
                 return vData;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                vData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vData == null)
-                    return DBNull.Value;
-                return vData;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -530,11 +526,7 @@ namespace KBiDocumBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                vArrIN = (object[])pDataIN;
-                int vInt = com.EjecutarSQL(vArrIN, out vArrOUT, out pStError);
-                pDataOUT = vArrOUT;
-                return vInt;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
 
             catch (Exception ex)

@@ -1,5 +1,8 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
 using Xunit;
 
 namespace KBiDocumBD.Tests
@@ -220,6 +223,33 @@ namespace KBiDocumBD.Tests
             var other = LoggedIn();
             server.Restart();
             Assert.Throws<COMException>(() => other.Generic(new object[] { "eco" }, out _));
+        }
+
+        /// <summary>Logs in on a new channel whose calls give up after a quarter of a second.</summary>
+        KBiDocum LoggedInWithAShortTimeout()
+        {
+            var kbi = LoggedIn();
+            var com = (IContextChannel)typeof(KBiDocum).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kbi);
+            com.OperationTimeout = TimeSpan.FromSeconds(0.25);
+            return kbi;
+        }
+
+        [Fact]
+        public void AfterATimeout_AS_ApplyUpdatesAndEjecutarSQL_ThrowWithoutSendingAgain()
+        {
+            var kbi = LoggedIn();
+            string table = NewTable(kbi);
+            // Each insert into table now keeps the server busy for about a second.
+            kbi.EjecutarSQL(new object[] { $"CREATE VIEW S{table} AS WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 3000000) SELECT MAX(X) FROM C" }, out _, out _);
+            kbi.EjecutarSQL(new object[] { $"CREATE TRIGGER G{table} AFTER INSERT ON {table} BEGIN SELECT * FROM S{table}; END" }, out _, out _);
+            var slow = LoggedInWithAShortTimeout();
+            Assert.Throws<COMException>(() => slow.AS_ApplyUpdates(table, new object[] { new object[] { 3, "Eva" } }, -1, out _, ref owner));
+            // Mono's listener drops a new connection while a call whose client has gone is still running.
+            Thread.Sleep(3000);
+            slow = LoggedInWithAShortTimeout();
+            Assert.Throws<COMException>(() => slow.EjecutarSQL(new object[] { $"INSERT INTO {table} (NOMBRE) VALUES ('Rui')" }, out _, out _));
+            Thread.Sleep(3000);
+            Assert.Equal(4, Rows(LoggedIn(), $"SELECT * FROM {table}").Length);
         }
 
         [Fact]
