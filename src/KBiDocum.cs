@@ -537,12 +537,15 @@ namespace KBiDocumBD
         #endregion
 
         /// <summary>
-        /// Creates a new channel each time it is called. These values are kept for later re-logins.
+        /// Creates a new channel each time it is called, aborting the one before. These values are
+        /// kept for later re-logins.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKBiDocumWCF>(valueA, valueB).Channel;
         }
 
