@@ -34,8 +34,8 @@ namespace KBiDocumBD
         /// <summary>
         /// Arguments of the last Set_Appserver call, replayed when the channel is rebuilt.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace KBiDocumBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
@@ -540,13 +540,13 @@ namespace KBiDocumBD
         /// Creates a new channel each time it is called, aborting the one before. These values are
         /// kept for later re-logins.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IKBiDocumWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBiDocumWCF>(host, port).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)
