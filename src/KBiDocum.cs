@@ -300,10 +300,9 @@ namespace KBiDocumBD
             try
             {
                 g_data_in = p_data_in;
-                object[] vDatain = (object[])p_data_in;
                 object[] vDataout;
 
-                int vresp = com.ProgramLogin(vDatain, out vDataout, out p_txtError);
+                int vresp = com.ProgramLogin((object[])p_data_in, out vDataout, out p_txtError);
                 p_data_out = vDataout;
                 return vresp;
             }
@@ -333,13 +332,12 @@ namespace KBiDocumBD
         {
             object[] vDataIN;
             object[] vDataOUT;
-            object[] vDataDbNull = new object[1];
             // A DBNull input is sent as a one-element array holding "". Any other input must be an
             // object[], and this cast happens before the try.
             if (pDataIN is DBNull)
             {
-                vDataDbNull[0] = "";
-                vDataIN = vDataDbNull;
+                vDataIN = new object[1];
+                vDataIN[0] = "";
             }
             else
             {
@@ -422,9 +420,8 @@ namespace KBiDocumBD
         {
             try
             {
-                object[] vrrPrograma = (object[])pArrPrograma;
                 object[] vdtReturn;
-                com.BuscarPathProgramaArreglo(vrrPrograma, pStParams, pStTipUsua, pStCodUsua, out vdtReturn);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out vdtReturn);
                 pDataOUT = vdtReturn;
             }
             catch (FaultException FaultException)
@@ -447,13 +444,9 @@ namespace KBiDocumBD
         }
         public int GenerarRMT(object pDataIN)
         {
-            object[] vDataIN;
-            int vresp;
             try
             {
-                vDataIN = (object[])pDataIN;
-                vresp = com.GenerarRMT(vDataIN);
-                return vresp;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException FaultException)
             {
@@ -475,12 +468,9 @@ namespace KBiDocumBD
         }
         public void AsignaEmpresa(object pDataIN)
         {
-            object[] vDataIN;
             try
             {
-                vDataIN = (object[])pDataIN;
-
-                com.AsignaEmpresa(vDataIN);
+                com.AsignaEmpresa((object[])pDataIN);
 
             }
             catch (FaultException FaultException)
@@ -504,11 +494,10 @@ namespace KBiDocumBD
         }
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] vArrIN; object[] vArrOUT;
+            object[] vArrOUT;
             try
             {
-                vArrIN = (object[])pDataIN;
-                int vInt = com.EjecutarSQL(vArrIN, out vArrOUT, out pStError);
+                int vInt = com.EjecutarSQL((object[])pDataIN, out vArrOUT, out pStError);
                 pDataOUT = vArrOUT;
                 return vInt;
             }
@@ -519,8 +508,7 @@ namespace KBiDocumBD
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                vArrIN = (object[])pDataIN;
-                int vInt = com.EjecutarSQL(vArrIN, out vArrOUT, out pStError);
+                int vInt = com.EjecutarSQL((object[])pDataIN, out vArrOUT, out pStError);
                 pDataOUT = vArrOUT;
                 return vInt;
             }
@@ -563,7 +551,7 @@ namespace KBiDocumBD
             if (com != null)
             {
                 // Close on a faulted channel throws, so a faulted channel is aborted instead.
-                if ((((IClientChannel)com).State == CommunicationState.Faulted))
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
                     ((IClientChannel)com).Abort();
                 else
                     ((IClientChannel)com).Close();
