@@ -1,5 +1,5 @@
 // Does the desktop program's part, which it would do through COM: creates KBiDocum, connects to the
-// application server at HOST PORT (the command line), logs in and runs each job once.
+// application server at HOST PORT (the command line), logs in and makes each call once.
 using System;
 using System.Linq;
 using KBiDocumBD;
